@@ -32,6 +32,11 @@ public sealed class LicenseClient
     public const string CheckEndpoint = "/licenses/check";
     public const string DeactivateEndpoint = "/licenses/deactivate";
     /// <summary>
+    /// Names an environment variable that, when set, replaces LicenseManagerBaseUrl as the server
+    /// address, so the client can be pointed at a licence server on this machine.
+    /// </summary>
+    public const string LicenseManagerUrlVariable = "FENTETRO_LICENSE_MANAGER_URL";
+    /// <summary>
     /// Fallbacks used only when neither the server reply nor the previously stored state gives a
     /// grace or check-interval length.
     /// </summary>
@@ -308,7 +313,7 @@ public sealed class LicenseClient
     /// </summary>
     private async Task<(bool IsSuccess, HttpStatusCode StatusCode, string Body)> PostJsonAsync(string relativePath, Dictionary<string, object?> payload, CancellationToken cancellationToken)
     {
-        var url = LicenseManagerBaseUrl + relativePath;
+        var url = EffectiveBaseUrl + relativePath;
         var json = JsonSerializer.Serialize(payload);
         using var content = new StringContent(json, Encoding.UTF8, "application/json");
         using var response = await HttpClient.PostAsync(url, content, cancellationToken);
@@ -417,7 +422,7 @@ public sealed class LicenseClient
         updated.ProductSlug = ProductSlug;
         updated.AppName = AppName;
         updated.AppVersion = _appVersion;
-        updated.LicenseManagerBaseUrl = LicenseManagerBaseUrl;
+        updated.LicenseManagerBaseUrl = EffectiveBaseUrl;
         return updated;
     }
 
@@ -498,6 +503,9 @@ public sealed class LicenseClient
         state.Status = "error";
         return state;
     }
+
+    private static string EffectiveBaseUrl =>
+        Environment.GetEnvironmentVariable(LicenseManagerUrlVariable) is { Length: > 0 } url ? url.TrimEnd('/') : LicenseManagerBaseUrl;
 
     private LicenseState CreateDefaultState(string message = "Licencia requerida.")
     {
@@ -624,7 +632,7 @@ public sealed class LicenseClient
         [
             $"utc={DateTimeOffset.UtcNow:O}",
             $"action={actionName}",
-            "url=" + LicenseManagerBaseUrl + relativePath,
+            "url=" + EffectiveBaseUrl + relativePath,
             $"product_slug={ProductSlug}",
             $"app_version={_appVersion}",
             "http=" + (httpStatusCode?.ToString() ?? "n/a"),
