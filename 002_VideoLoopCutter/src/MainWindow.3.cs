@@ -1028,14 +1028,25 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// When killProcess is false, cancellation is only signalled through the token source, and the
-    /// running process is left alone.
+    /// running process is left alone. With wait, the killed process is given up to five seconds
+    /// to exit before the caller goes on.
     /// </summary>
-    private void CancelActiveExport(bool killProcess)
+    private void CancelActiveExport(bool killProcess = true, bool wait = false)
     {
         _exportCancellationTokenSource?.Cancel();
         if (killProcess && _activeFfmpegProcess is not null)
         {
             KillProcessTree(_activeFfmpegProcess);
+            if (wait)
+            {
+                try
+                {
+                    _activeFfmpegProcess.WaitForExit(5000);
+                }
+                catch (InvalidOperationException)
+                {
+                }
+            }
         }
     }
 

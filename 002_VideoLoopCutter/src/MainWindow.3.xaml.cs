@@ -177,7 +177,7 @@ public partial class MainWindow : Window
                     title,
                     $"{groupLabel}  |  Vol {track.Volume:0.0}x  |  Bal {track.Balance:0.00}",
                     AudioTracksListBox.SelectedItem == track,
-                    AllowMove: true)
+                    AllowResize: true)
             }));
         }
 
@@ -217,7 +217,7 @@ public partial class MainWindow : Window
                             "VIDEO",
                             FormatShortTime(_metadata.Duration),
                             _isMainVideoTrackSelected,
-                            AllowMove: true)
+                            AllowResize: true)
                     }));
                 continue;
             }
@@ -242,7 +242,7 @@ public partial class MainWindow : Window
                         videoRowLabel,
                         $"VIDEO  |  {FormatShortTime(videoTrack.StartTime)} - {FormatShortTime(videoTrack.EndTime)}",
                         VideoTracksListBox.SelectedItem == videoTrack,
-                        AllowMove: true)
+                        AllowResize: true)
                 }));
                 continue;
             }
@@ -272,7 +272,7 @@ public partial class MainWindow : Window
                         rowLabel,
                         $"{FormatShortTime(item.StartTime)} - {FormatShortTime(item.EndTime)}",
                         OverlayItemsListBox.SelectedItem == item,
-                        AllowMove: true)
+                        AllowResize: true)
                 }));
             }
         }
@@ -318,7 +318,7 @@ public partial class MainWindow : Window
                             isPauseEffect ? "PAUSA" : isFastEffect ? "RAPIDO" : "SLOW",
                             BuildTimingEffectDisplayName(effect),
                             TimingEffectsListBox.SelectedItem == effect,
-                            AllowMove: false)
+                            AllowResize: false)
                     }));
             }
         }

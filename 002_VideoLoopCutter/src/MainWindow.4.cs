@@ -16,8 +16,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using VideoLoopCutter.Models;
-using VideoLoopCutter.Services;
 using MediaColor = System.Windows.Media.Color;
 using MediaPoint = System.Windows.Point;
 using MediaPixelFormats = System.Windows.Media.PixelFormats;
@@ -443,7 +441,7 @@ public partial class MainWindow
         // Set first so that DetachedPreviewWindow_Closed, if it is still subscribed, skips
         // reattaching during shutdown.
         _isMainWindowClosing = true;
-        CancelActiveExport(showRestartMessage: true);
+        CancelActiveExport(killProcess: true);
         StopPreviewAudio();
         CleanupPreviewExtractedAudioCache();
         if (_detachedPreviewWindow is null)

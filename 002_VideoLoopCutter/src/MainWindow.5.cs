@@ -17,7 +17,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using VideoLoopCutter.Localization;
 
 namespace VideoLoopCutter;
 

@@ -105,7 +105,7 @@ public partial class MainWindow
         ActiveVideoSegment? VideoSegment,
         ActiveVideoSegment? AudioSegment);
 
-    private sealed record MainVideoTimingSlice(
+    private sealed partial record MainVideoTimingSlice(
         TimeSpan ProjectStart,
         TimeSpan ProjectDuration,
         TimeSpan SourceStart,

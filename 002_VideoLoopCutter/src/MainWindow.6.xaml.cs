@@ -71,6 +71,7 @@ public partial class MainWindow : Window
         ResizingLeft,
         ResizingRight,
         Completed,
+        Committing,
         Cancelled
     }
 
@@ -145,7 +146,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async void DeleteTimelineItemAsync(object? sender)
     {
-        if (!EnsureLicenseForFeature("editar capas de timeline", informAfterActivation: true))
+        if (!EnsureLicenseForFeature("editar capas de timeline", showDialog: true))
         {
             return;
         }

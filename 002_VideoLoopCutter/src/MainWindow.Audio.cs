@@ -650,11 +650,11 @@ public partial class MainWindow
 
                 var localFadeOutStart = GetPreviewFadeOutStart(track, playbackPosition, remaining);
                 // The envelope wraps the trimmed audio before any delay is added, so its
-                // totalDuration and fade-out point are measured over the audible part only, not
+                // duration and fade-out point are measured over the audible part only, not
                 // the leading silence.
                 provider = new AudioEnvelopeSampleProvider(
                     provider,
-                    totalDuration: remaining,
+                    duration: remaining,
                     fadeOutStart: localFadeOutStart);
 
                 if (delay > TimeSpan.Zero)

@@ -83,13 +83,13 @@ public partial class MainWindow
     /// <summary>
     /// Returns true straight away, with no status change, when the licence is usable. Otherwise it
     /// sets an error status, optionally shows a dialog and returns false, and the caller must stop
-    /// the feature on false.
+    /// the feature on false. With requireVideo, a usable licence also needs a loaded video.
     /// </summary>
-    private bool EnsureLicenseForFeature(string featureName, bool showDialog = true)
+    private bool EnsureLicenseForFeature(string featureName, bool showDialog = true, bool requireVideo = false)
     {
         if (IsLicenseUnlockedForProtectedFeatures())
         {
-            return true;
+            return !requireVideo || EnsureVideoReady();
         }
 
         // A blank feature name gives the generic message. For example, "Exportar" adds a line

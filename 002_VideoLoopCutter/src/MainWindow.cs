@@ -152,7 +152,7 @@ public partial class MainWindow
     /// </summary>
     private static bool IsSpeedTimingEffect(VideoTimingEffect effect)
     {
-        return effect.Kind is VideoTimingEffectKind.Accelerate or VideoTimingEffectKind.SlowMotion;
+        return effect.Kind is VideoTimingEffectKind.FastMotion or VideoTimingEffectKind.SlowMotion;
     }
 
     /// <summary>
@@ -175,7 +175,7 @@ public partial class MainWindow
         {
             switch (effect.Kind)
             {
-                case VideoTimingEffectKind.Accelerate:
+                case VideoTimingEffectKind.FastMotion:
                 case VideoTimingEffectKind.SlowMotion:
                     // Ratios at or below zero, or within 0.0001 of 1, change nothing and are
                     // skipped.

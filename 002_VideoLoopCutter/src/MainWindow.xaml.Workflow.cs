@@ -594,7 +594,7 @@ public partial class MainWindow
     /// </summary>
     private void DeleteTimingEffectButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!EnsureLicenseForFeature("editar efectos temporales", showMessage: true))
+        if (!EnsureLicenseForFeature("editar efectos temporales", showDialog: true))
         {
             return;
         }
@@ -908,7 +908,7 @@ public partial class MainWindow
     /// </summary>
     private void DeleteAudioTrackButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!EnsureLicenseForFeature("editar pistas de audio", showMessage: true))
+        if (!EnsureLicenseForFeature("editar pistas de audio", showDialog: true))
         {
             return;
         }
@@ -932,7 +932,7 @@ public partial class MainWindow
     /// </summary>
     private void DeleteAudioListItemButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!EnsureLicenseForFeature("editar pistas de audio", showMessage: true))
+        if (!EnsureLicenseForFeature("editar pistas de audio", showDialog: true))
         {
             return;
         }

@@ -81,6 +81,41 @@ public sealed class VideoTrackItem
 }
 
 /// <summary>
+/// An audio file, or a microphone take, placed at StartTime on the timeline for Duration, read from
+/// SourceOffset within the file. FadeOutStart is a timeline time from which the volume falls to
+/// silence at EndTime.
+/// </summary>
+public sealed class AudioTrackItem
+{
+    public Guid Id { get; } = Guid.NewGuid();
+
+    public string FilePath { get; set; } = string.Empty;
+
+    public string DisplayName { get; set; } = string.Empty;
+
+    public TimeSpan StartTime { get; set; }
+
+    public TimeSpan SourceOffset { get; set; }
+
+    public TimeSpan SourceDuration { get; set; }
+
+    public TimeSpan Duration { get; set; }
+
+    public TimeSpan? FadeOutStart { get; set; }
+
+    public float Volume { get; set; } = 1;
+
+    public float Balance { get; set; }
+
+    public bool IsMicrophone { get; set; }
+
+    public TimeSpan EndTime => StartTime + Duration;
+
+    public override string ToString() =>
+        $"{(IsMicrophone ? "MIC" : "AUDIO")} | {DisplayName} | {StartTime:hh\\:mm\\:ss\\.fff} - {EndTime:hh\\:mm\\:ss\\.fff}";
+}
+
+/// <summary>
 /// Kinds are written to and read from JSON as their names rather than numbers.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
