@@ -211,14 +211,14 @@ public partial class MainWindow
         // Controls start visible, so the toggle button created below first reads as "hide tools".
         _detachedPreviewControlsVisible = true;
 
-        var host = new Grid
+        host = new Grid
         {
             Background = MediaBrushes.Transparent
         };
         
         var toolbarRow = new RowDefinition { Height = GridLength.Auto };
         var previewRow = new RowDefinition { Height = new GridLength(1, GridUnitType.Star) };
-        var controlsRow = new RowDefinition { Height = GridLength.Auto };
+        controlsRow = new RowDefinition { Height = GridLength.Auto };
         host.RowDefinitions.Add(toolbarRow);
         host.RowDefinitions.Add(previewRow);
         host.RowDefinitions.Add(controlsRow);
@@ -237,7 +237,7 @@ public partial class MainWindow
             Orientation = System.Windows.Controls.Orientation.Horizontal,
             Margin = new Thickness(12, 10, 0, 10)
         };
-        var toggleToolsButton = new Button
+        toggleToolsButton = new Button
         {
             Content = _detachedPreviewControlsVisible ? "Ocultar herramientas" : "Mostrar herramientas"
         };
@@ -302,12 +302,12 @@ public partial class MainWindow
 
         // The hover toolbar state starts in step with the controls, which are visible at this
         // point.
-        _detachedPreviewToolbarHoverVisible = _detachedPreviewControlsVisible;
-        toggleToolsButton.Click += (_, _) => SetDetachedPreviewControlsVisible(!_detachedPreviewControlsVisible);
+        toolbarHoverVisible = _detachedPreviewControlsVisible;
+        toggleToolsButton.Click += OnDetachedPreviewStartToggleToolsHandler;
         // Mouse movement over the whole host drives the hover show and hide handlers for the
         // detached chrome.
-        host.MouseMove += DetachedPreviewHost_MouseMove;
-        host.MouseLeave += DetachedPreviewHost_MouseLeave;
+        host.MouseMove += OnDetachedPreviewRootMouseMoveHandler;
+        host.MouseLeave += OnDetachedPreviewRootMouseLeaveHandler;
 
         Grid.SetRow(toolbar, 0);
         Grid.SetRow(PreviewPanelBorder, 1);
@@ -321,7 +321,7 @@ public partial class MainWindow
         // height.
         ControlsPanelBorder.Visibility = _detachedPreviewControlsVisible ? Visibility.Visible : Visibility.Collapsed;
         controlsRow.Height = _detachedPreviewControlsVisible ? GridLength.Auto : new GridLength(0);
-        UpdateDetachedPreviewChrome();
+        UpdateDetachedPreviewControlsState();
 
         // The window is owned by the main window, so it minimizes and closes with it and stays
         // above it. It is also kept off the taskbar and opens centered on the main window.
