@@ -15,6 +15,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using VideoClipItem = VideoLoopCutter.VideoTrackItem;
 
 namespace VideoLoopCutter;
 
@@ -563,13 +564,13 @@ public partial class MainWindow
         {
             if (sender is Button { Tag: VideoTimingEffect effect })
             {
-                RemoveTimingEffectRange(effect);
+                RemoveTimingEffect(effect, true);
                 return;
             }
 
             if (sender is Button { Tag: VideoClipItem clip })
             {
-                RemoveVideoClipRange(clip);
+                RemoveVideoTrack(clip);
                 return;
             }
 

@@ -195,17 +195,7 @@ public partial class MainWindow : Window
 
         if (tag is VideoTrackItem videoTrack)
         {
-            PushUndoSnapshot();
-            if (ReferenceEquals(VideoTracksListBox.SelectedItem, videoTrack))
-            {
-                VideoTracksListBox.SelectedItem = null;
-            }
-
-            _videoTracks.Remove(videoTrack);
-            UpdateTimelineTracks();
-            RefreshPreviewForCurrentPosition();
-            UpdateControlState();
-            SetStatus("Pista de video eliminada.");
+            RemoveVideoTrack(videoTrack);
             return;
         }
 
@@ -213,6 +203,52 @@ public partial class MainWindow : Window
         {
             RemoveTimingEffect(timingEffect, true);
         }
+    }
+
+    private void RemoveVideoTrack(VideoTrackItem videoTrack)
+    {
+        PushUndoSnapshot();
+        if (ReferenceEquals(VideoTracksListBox.SelectedItem, videoTrack))
+        {
+            VideoTracksListBox.SelectedItem = null;
+        }
+
+        _videoTracks.Remove(videoTrack);
+        UpdateTimelineTracks();
+        RefreshPreviewForCurrentPosition();
+        UpdateControlState();
+        SetStatus("Pista de video eliminada.");
+    }
+
+    /// <summary>
+    /// Takes the effect out of the main clip and pulls every later item back by the time the
+    /// effect added (its project end is read before removal, as the add handlers read it).
+    /// </summary>
+    private void RemoveTimingEffect(VideoTimingEffect effect, bool pushUndo)
+    {
+        if (!_mainVideoEffects.Contains(effect))
+        {
+            return;
+        }
+
+        var hasRange = TryGetProjectTimingRangeForEffect(effect, out _, out var projectEnd);
+        if (pushUndo)
+        {
+            PushUndoSnapshot();
+        }
+
+        _mainVideoEffects.Remove(effect);
+        if (hasRange)
+        {
+            ShiftTimelineItemsAfter(projectEnd, -effect.ExtraDuration);
+        }
+
+        RefreshTimingEffectsPresentation();
+        UpdateProjectPositionRange();
+        UpdateMarkerLabels();
+        UpdateTimelineTracks();
+        UpdateControlState();
+        SetStatus("Efecto temporal eliminado.");
     }
 }
 
