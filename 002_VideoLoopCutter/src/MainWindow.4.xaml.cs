@@ -269,6 +269,7 @@ public partial class MainWindow : Window
     private void InitializeComponent()
     {
         BuildLayout();
+        ApplyControlLabels();
 
         PreviewKeyDown += MainWindow_PreviewKeyDown;
 

@@ -290,4 +290,26 @@ public partial class MainWindow
         UpdateControlState();
         SetStatus(status);
     }
+
+    /// <summary>
+    /// A list row: the item's text and an X button whose Tag is the item, as the row delete
+    /// handlers read it.
+    /// </summary>
+    private static DataTemplate CreateListRowTemplate(RoutedEventHandler deleteHandler)
+    {
+        var row = new FrameworkElementFactory(typeof(DockPanel));
+        var deleteButton = new FrameworkElementFactory(typeof(Button));
+        deleteButton.SetValue(DockPanel.DockProperty, Dock.Right);
+        deleteButton.SetValue(ContentControl.ContentProperty, "X");
+        deleteButton.SetValue(FrameworkElement.ToolTipProperty, "Eliminar");
+        deleteButton.SetValue(FrameworkElement.MarginProperty, new Thickness(6, 0, 0, 0));
+        deleteButton.SetBinding(FrameworkElement.TagProperty, new System.Windows.Data.Binding());
+        deleteButton.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, deleteHandler);
+        row.AppendChild(deleteButton);
+        var text = new FrameworkElementFactory(typeof(TextBlock));
+        text.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding());
+        text.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
+        row.AppendChild(text);
+        return new DataTemplate { VisualTree = row };
+    }
 }

@@ -249,6 +249,10 @@ public partial class MainWindow : Window
         AudioTracksListBox.ItemsSource = _audioTracks;
         OverlayItemsListBox.ItemsSource = _overlayItems;
         TimingEffectsListBox.ItemsSource = _mainVideoEffects;
+        VideoTracksListBox.ItemTemplate = CreateListRowTemplate(DeleteVideoTrackListItemButton_Click);
+        AudioTracksListBox.ItemTemplate = CreateListRowTemplate(DeleteAudioListItemButton_Click);
+        OverlayItemsListBox.ItemTemplate = CreateListRowTemplate(DeleteOverlayListItemButton_Click);
+        TimingEffectsListBox.ItemTemplate = CreateListRowTemplate(DeleteTimingEffectButton_Click);
 
         // The handler is attached before Start so that no tick fires without it.
         _playbackTimer.Tick += PlaybackTimer_Tick;
