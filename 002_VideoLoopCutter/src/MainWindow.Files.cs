@@ -8,7 +8,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
@@ -86,16 +85,7 @@ public partial class MainWindow
             throw new InvalidOperationException("No se encontro ffprobe.exe junto a la aplicacion, en su carpeta tools ni en el PATH.");
         }
 
-        var startInfo = new ProcessStartInfo
-        {
-            FileName = _ffprobePath,
-            Arguments = $"-v error -print_format json -show_format -show_streams {QuoteArgument(path)}",
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            CreateNoWindow = true,
-            StandardOutputEncoding = Encoding.UTF8
-        };
+        var startInfo = CreateToolStartInfo(_ffprobePath, $"-v error -print_format json -show_format -show_streams {QuoteArgument(path)}");
 
         using var process = Process.Start(startInfo)
             ?? throw new InvalidOperationException("No se pudo iniciar ffprobe.");
@@ -286,11 +276,10 @@ public partial class MainWindow
         LoopCheckBox.IsChecked = document.LoopEnabled;
         RangeModeComboBox.SelectedIndex = document.RangeModeIndex;
 
-        LoadMainVideo(sourcePath, probed with { Duration = mainDuration > TimeSpan.Zero ? mainDuration : probed.Duration }, FromTicks(document.SourceVideoDurationTicks));
         _currentProjectFilePath = projectFilePath;
+        LoadMainVideo(sourcePath, probed with { Duration = mainDuration > TimeSpan.Zero ? mainDuration : probed.Duration }, FromTicks(document.SourceVideoDurationTicks));
         UpdateSpeedLabel();
         RefreshTimingEffectsPresentation();
-        UpdateWindowTitle();
 
         if (await WaitForMediaReadyAsync(TimeSpan.FromSeconds(5)))
         {

@@ -25,24 +25,31 @@ public sealed record VideoMetadata(
     {
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;
-        JsonElement? video = null;
+        var (width, height, fps) = (Empty.Width, Empty.Height, defaultFps);
+        double? videoDuration = null;
+        var hasVideo = false;
         var hasAudio = false;
         if (root.TryGetProperty("streams", out var streams))
         {
             foreach (var stream in streams.EnumerateArray())
             {
                 var codecType = stream.TryGetProperty("codec_type", out var type) ? type.GetString() : null;
-                if (codecType == "video" && video is null)
-                    video = stream;
+                if (codecType == "video" && !hasVideo)
+                {
+                    hasVideo = true;
+                    width = stream.TryGetProperty("width", out var w) ? w.GetInt32() : width;
+                    height = stream.TryGetProperty("height", out var h) ? h.GetInt32() : height;
+                    fps = ReadRate(stream, "avg_frame_rate") ?? ReadRate(stream, "r_frame_rate") ?? defaultFps;
+                    videoDuration = ReadSeconds(stream, null);
+                }
                 else if (codecType == "audio")
+                {
                     hasAudio = true;
+                }
             }
         }
 
-        var duration = ReadSeconds(root, "format") ?? (video is { } v ? ReadSeconds(v, null) : null) ?? 0;
-        var fps = video is { } withRate ? ReadRate(withRate, "avg_frame_rate") ?? ReadRate(withRate, "r_frame_rate") ?? defaultFps : defaultFps;
-        var width = video is { } sized && sized.TryGetProperty("width", out var w) ? w.GetInt32() : Empty.Width;
-        var height = video is { } sizedHeight && sizedHeight.TryGetProperty("height", out var h) ? h.GetInt32() : Empty.Height;
+        var duration = ReadSeconds(root, "format") ?? videoDuration ?? 0;
         return new VideoMetadata(TimeSpan.FromSeconds(duration), fps, width, height, hasAudio);
     }
 
