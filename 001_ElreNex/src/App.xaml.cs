@@ -123,7 +123,8 @@ public partial class App : Application
 
         try
         {
-            // Only processes whose executable path begins with installDir are killed; errors
+            // Only processes whose executable path begins with installDir are killed, each waited
+            // on up to 5000 ms so its files are released before the folder is deleted; errors
             // reading or killing one process are swallowed so the loop continues with the rest.
             foreach (Process process in Process.GetProcessesByName("VideoLoopCutter").ToArray())
             {
@@ -134,6 +135,7 @@ public partial class App : Application
                         processPath.StartsWith(installDir, StringComparison.OrdinalIgnoreCase))
                     {
                         process.Kill(entireProcessTree: true);
+                        process.WaitForExit(5000);
                     }
                 }
                 catch

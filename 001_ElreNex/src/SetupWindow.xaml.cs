@@ -396,7 +396,8 @@ public partial class SetupWindow : Window
     /// Migrates from the per-user folder LocalApplicationData\Programs\ProductName and its HKCU
     /// uninstall key. Steps run in order: detect, remove old shortcuts, try closing old processes,
     /// delete the folder, then remove the key only if the folder is gone, so the key stays while
-    /// files remain. Nothing is logged when neither folder nor key exists.
+    /// files remain. Nothing is logged when neither folder nor key exists, or when the new target
+    /// is the old folder or lies inside it.
     /// </summary>
     private static LegacyInstallCleanupResult CleanupLegacyPerUserInstall(string newInstallDirectory, bool desktopShortcutRequested)
     {
@@ -410,6 +411,15 @@ public partial class SetupWindow : Window
         };
 
         if (!result.LegacyDirectoryDetected && !result.LegacyRegistryDetected)
+        {
+            return result;
+        }
+
+        // A target at or inside the old folder holds the files just installed, so nothing there is
+        // treated as the old install.
+        var legacyRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(legacyInstallDirectory)) + Path.DirectorySeparatorChar;
+        if ((Path.TrimEndingDirectorySeparator(Path.GetFullPath(newInstallDirectory)) + Path.DirectorySeparatorChar)
+            .StartsWith(legacyRoot, StringComparison.OrdinalIgnoreCase))
         {
             return result;
         }

@@ -395,6 +395,7 @@ public partial class MainWindow
             return;
         }
 
+        _detachedPreviewWindow = null;
         AttachPreviewBackToMain();
     }
 
@@ -429,6 +430,9 @@ public partial class MainWindow
         // Flags are cleared before the layout refresh so UpdateAdaptiveLayout takes the docked or
         // viewer branch.
         _detachedPreviewLayoutInitialized = false;
+        // The reattach buttons leave the detached window open, so it is closed here; its Closed
+        // handler clears the reference first, since that window is already closed.
+        _detachedPreviewWindow?.Close();
         _detachedPreviewWindow = null;
         _isPreviewDetached = false;
         UpdateToolPanelState();

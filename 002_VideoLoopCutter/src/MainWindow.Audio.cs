@@ -622,14 +622,14 @@ public partial class MainWindow
                 _previewAudioReaders.Add(reader);
 
                 var sourceOffset = track.SourceOffset;
-                var remaining = track.Duration;
+                var remaining = effectiveEnd - track.StartTime;
                 var delay = TimeSpan.Zero;
 
                 // Example: a track starting at 4 s with SourceOffset 1 s and an effective end of
                 // 14 s. With the playhead at 6 s it skips 3 s into the file and plays 8 s. With
                 // the playhead at 1 s it waits 3 s and then plays 10 s. With the playhead exactly
-                // at 4 s neither branch runs, so it starts at SourceOffset with no delay and Take
-                // stays at Duration.
+                // at 4 s neither branch runs, so it starts at SourceOffset with no delay and
+                // plays 10 s.
                 if (playbackPosition > track.StartTime)
                 {
                     var inside = playbackPosition - track.StartTime;
