@@ -639,7 +639,6 @@ public partial class MainWindow
                 else if (playbackPosition < track.StartTime)
                 {
                     delay = track.StartTime - playbackPosition;
-                    remaining = effectiveEnd - track.StartTime;
                 }
 
                 ISampleProvider provider = new OffsetSampleProvider(reader)
