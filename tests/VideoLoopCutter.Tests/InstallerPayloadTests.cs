@@ -20,7 +20,7 @@ public sealed class InstallerPayloadTests
             root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("FentetroVideo.sln");
         }
 
-        var installer = Directory.GetFiles(Path.Combine(root, "001_ElreNex", "bin"), "ElreNex.dll", SearchOption.AllDirectories)
+        var installer = Directory.GetFiles(Path.Combine(root, "ElreNex", "bin"), "ElreNex.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc)
             .First();
         using var peReader = new PEReader(File.OpenRead(installer));
