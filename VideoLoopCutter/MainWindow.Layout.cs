@@ -16,14 +16,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using MediaColor = System.Windows.Media.Color;
-using MediaPoint = System.Windows.Point;
-using MediaPixelFormats = System.Windows.Media.PixelFormats;
-using MediaTextAlignment = System.Windows.TextAlignment;
-using MediaBrush = System.Windows.Media.Brush;
-using MediaBrushes = System.Windows.Media.Brushes;
-using MediaRect = System.Windows.Rect;
-using MediaSize = System.Windows.Size;
 
 namespace VideoLoopCutter;
 
@@ -211,17 +203,17 @@ public partial class MainWindow
         // Controls start visible, so the toggle button created below first reads as "hide tools".
         _detachedPreviewControlsVisible = true;
 
-        host = new Grid
+        _detachedPreviewHost = new Grid
         {
-            Background = MediaBrushes.Transparent
+            Background = Brushes.Transparent
         };
         
         var toolbarRow = new RowDefinition { Height = GridLength.Auto };
         var previewRow = new RowDefinition { Height = new GridLength(1, GridUnitType.Star) };
-        controlsRow = new RowDefinition { Height = GridLength.Auto };
-        host.RowDefinitions.Add(toolbarRow);
-        host.RowDefinitions.Add(previewRow);
-        host.RowDefinitions.Add(controlsRow);
+        _detachedPreviewControlsRow = new RowDefinition { Height = GridLength.Auto };
+        _detachedPreviewHost.RowDefinitions.Add(toolbarRow);
+        _detachedPreviewHost.RowDefinitions.Add(previewRow);
+        _detachedPreviewHost.RowDefinitions.Add(_detachedPreviewControlsRow);
 
         var toolbar = new Grid
         {
@@ -237,11 +229,11 @@ public partial class MainWindow
             Orientation = System.Windows.Controls.Orientation.Horizontal,
             Margin = new Thickness(12, 10, 0, 10)
         };
-        toggleToolsButton = new Button
+        _detachedPreviewToggleToolsButton = new Button
         {
             Content = _detachedPreviewControlsVisible ? "Ocultar herramientas" : "Mostrar herramientas"
         };
-        ApplyToolbarMenuButtonStyle(toggleToolsButton, isToggle: false);
+        ApplyToolbarMenuButtonStyle(_detachedPreviewToggleToolsButton, isToggle: false);
         var reattachButton = new Button
         {
             Content = "Reacoplar preview"
@@ -249,7 +241,7 @@ public partial class MainWindow
         ApplyToolbarMenuButtonStyle(reattachButton, isToggle: true);
         reattachButton.Margin = new Thickness(0);
         reattachButton.Click += (_, _) => AttachPreviewBackToMain();
-        left.Children.Add(toggleToolsButton);
+        left.Children.Add(_detachedPreviewToggleToolsButton);
         left.Children.Add(reattachButton);
         Grid.SetColumn(left, 0);
         toolbar.Children.Add(left);
@@ -302,25 +294,25 @@ public partial class MainWindow
 
         // The hover toolbar state starts in step with the controls, which are visible at this
         // point.
-        toolbarHoverVisible = _detachedPreviewControlsVisible;
-        toggleToolsButton.Click += OnDetachedPreviewStartToggleToolsHandler;
+        _detachedPreviewToolbarHoverVisible = _detachedPreviewControlsVisible;
+        _detachedPreviewToggleToolsButton.Click += DetachedPreviewToggleToolsButton_Click;
         // Mouse movement over the whole host drives the hover show and hide handlers for the
         // detached chrome.
-        host.MouseMove += OnDetachedPreviewRootMouseMoveHandler;
-        host.MouseLeave += OnDetachedPreviewRootMouseLeaveHandler;
+        _detachedPreviewHost.MouseMove += DetachedPreviewHost_MouseMove;
+        _detachedPreviewHost.MouseLeave += DetachedPreviewHost_MouseLeave;
 
         Grid.SetRow(toolbar, 0);
         Grid.SetRow(PreviewPanelBorder, 1);
         Grid.SetRow(ControlsPanelBorder, 2);
 
-        host.Children.Add(toolbar);
-        host.Children.Add(PreviewPanelBorder);
-        host.Children.Add(ControlsPanelBorder);
+        _detachedPreviewHost.Children.Add(toolbar);
+        _detachedPreviewHost.Children.Add(PreviewPanelBorder);
+        _detachedPreviewHost.Children.Add(ControlsPanelBorder);
 
         // Hidden controls also get a zero-height row, so the preview row takes all the remaining
         // height.
         ControlsPanelBorder.Visibility = _detachedPreviewControlsVisible ? Visibility.Visible : Visibility.Collapsed;
-        controlsRow.Height = _detachedPreviewControlsVisible ? GridLength.Auto : new GridLength(0);
+        _detachedPreviewControlsRow.Height = _detachedPreviewControlsVisible ? GridLength.Auto : new GridLength(0);
         UpdateDetachedPreviewControlsState();
 
         // The window is owned by the main window, so it minimizes and closes with it and stays
@@ -334,7 +326,7 @@ public partial class MainWindow
             MinHeight = TimelineLabelWidth,
             Background = ParseBrush("#0B1218"),
             Foreground = ParseBrush("#F4F8FC"),
-            Content = host,
+            Content = _detachedPreviewHost,
             Owner = this,
             ShowInTaskbar = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner

@@ -15,7 +15,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using VideoClipItem = VideoLoopCutter.VideoTrackItem;
 
 namespace VideoLoopCutter;
 
@@ -568,7 +567,7 @@ public partial class MainWindow
                 return;
             }
 
-            if (sender is Button { Tag: VideoClipItem clip })
+            if (sender is Button { Tag: VideoTrackItem clip })
             {
                 RemoveVideoTrack(clip);
                 return;

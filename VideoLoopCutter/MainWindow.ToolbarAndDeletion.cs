@@ -2,7 +2,8 @@
  * Handles the detached preview's tool bar and deletes timeline items, and defines the overlay data
  * model. The tool toggle pins the controls shown or hidden, and the pointer handlers reveal the
  * bar near the top of the window only while it is pinned hidden. Both paths keep
- * `toolbarHoverVisible` current and then call `UpdateDetachedPreviewControlsState` to apply it.
+ * `_detachedPreviewToolbarHoverVisible` current and then call `UpdateDetachedPreviewControlsState`
+ * to apply it.
  * Deletion checks the licence first, then chooses a branch by the type or identity of the sender's
  * `Tag`. `OverlayItem` holds one overlay's content, style, placement, timing and layer order.
  */
@@ -80,13 +81,13 @@ public partial class MainWindow : Window
     /// hides the bar until the pointer returns to the top. Collapsing the row to zero height frees
     /// that space for the preview.
     /// </summary>
-    private void OnDetachedPreviewStartToggleToolsHandler(object? sender, RoutedEventArgs e)
+    private void DetachedPreviewToggleToolsButton_Click(object? sender, RoutedEventArgs e)
     {
         _detachedPreviewControlsVisible = !_detachedPreviewControlsVisible;
         ControlsPanelBorder.Visibility = _detachedPreviewControlsVisible ? Visibility.Visible : Visibility.Collapsed;
-        controlsRow.Height = _detachedPreviewControlsVisible ? GridLength.Auto : new GridLength(0);
-        ((ContentControl)toggleToolsButton).Content = _detachedPreviewControlsVisible ? "Ocultar herramientas" : "Mostrar herramientas";
-        toolbarHoverVisible = _detachedPreviewControlsVisible;
+        _detachedPreviewControlsRow.Height = _detachedPreviewControlsVisible ? GridLength.Auto : new GridLength(0);
+        _detachedPreviewToggleToolsButton.Content = _detachedPreviewControlsVisible ? "Ocultar herramientas" : "Mostrar herramientas";
+        _detachedPreviewToolbarHoverVisible = _detachedPreviewControlsVisible;
 
         if (_detachedPreviewWindow is not null)
         {
@@ -103,25 +104,25 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Only acts while the tools are pinned hidden; for example, Y=40 over `host` shows the bar and
+    /// Only acts while the tools are pinned hidden; for example, Y=40 over `_detachedPreviewHost` shows the bar and
     /// Y=60 hides it.
     /// </summary>
-    private void OnDetachedPreviewRootMouseMoveHandler(object sender, MouseEventArgs e)
+    private void DetachedPreviewHost_MouseMove(object sender, MouseEventArgs e)
     {
         if (_detachedPreviewControlsVisible)
         {
             return;
         }
 
-        var shouldShowToolbar = e.GetPosition(host).Y <= 54;
+        var shouldShowToolbar = e.GetPosition(_detachedPreviewHost).Y <= 54;
         // Returns early when the state is unchanged, so the controls are not updated on every
         // pointer move.
-        if (toolbarHoverVisible == shouldShowToolbar)
+        if (_detachedPreviewToolbarHoverVisible == shouldShowToolbar)
         {
             return;
         }
 
-        toolbarHoverVisible = shouldShowToolbar;
+        _detachedPreviewToolbarHoverVisible = shouldShowToolbar;
         UpdateDetachedPreviewControlsState();
     }
 
@@ -129,14 +130,14 @@ public partial class MainWindow : Window
     /// Hides the hover bar when the pointer leaves, unless the tools are pinned visible or the bar
     /// is already hidden.
     /// </summary>
-    private void OnDetachedPreviewRootMouseLeaveHandler(object sender, MouseEventArgs e)
+    private void DetachedPreviewHost_MouseLeave(object sender, MouseEventArgs e)
     {
-        if (_detachedPreviewControlsVisible || !toolbarHoverVisible)
+        if (_detachedPreviewControlsVisible || !_detachedPreviewToolbarHoverVisible)
         {
             return;
         }
 
-        toolbarHoverVisible = false;
+        _detachedPreviewToolbarHoverVisible = false;
         UpdateDetachedPreviewControlsState();
     }
 

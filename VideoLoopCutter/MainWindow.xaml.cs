@@ -28,11 +28,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using NAudio.Wave;
 using IOPath = System.IO.Path;
-using WpfPicture = System.Windows.Controls.Image;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfColor = System.Windows.Media.Color;
-using WpfColorConverter = System.Windows.Media.ColorConverter;
-using WpfFocusableElement = System.Windows.IInputElement;
 
 namespace VideoLoopCutter;
 
