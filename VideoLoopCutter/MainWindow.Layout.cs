@@ -323,7 +323,7 @@ public partial class MainWindow
             Width = 900,
             Height = 900,
             MinWidth = 320,
-            MinHeight = TimelineLabelWidth,
+            MinHeight = 220,
             Background = ParseBrush("#0B1218"),
             Foreground = ParseBrush("#F4F8FC"),
             Content = _detachedPreviewHost,
@@ -554,7 +554,7 @@ public partial class MainWindow
         // 132 is the height reserved for the visible viewer menu, and 14 the height when it is
         // hidden.
         var viewerMenuHeight = _viewerMenuVisible ? 132 : 14;
-        var maxPreviewWidth = Math.Max(TimelineLabelWidth, area.Width * 0.94 - horizontalChrome);
+        var maxPreviewWidth = Math.Max(220, area.Width * 0.94 - horizontalChrome);
         var maxPreviewHeight = Math.Max(160, area.Height * 0.94 - baseVerticalChrome - viewerMenuHeight);
         // Worked example: a 1920x1040 work area and a 1920x1080 video with the menu visible give
         // 1772.8 by 793.6 available, so fitScale is min(0.923, 0.735) = 0.735.

@@ -480,12 +480,13 @@ public partial class MainWindow
         // not clamped.
         selected.StartTime = start;
         selected.EndTime = end;
-        // Position is clamped between OverlayPositionMinPercent and 200, and size between 1 and
-        // 200, so a width of 250 becomes 200 and 0 becomes 1.
-        selected.XPercent = Math.Clamp(x, OverlayPositionMinPercent, 200);
-        selected.YPercent = Math.Clamp(y, OverlayPositionMinPercent, 200);
-        selected.WidthPercent = Math.Clamp(width, 1, 200);
-        selected.HeightPercent = Math.Clamp(height, 1, 200);
+        // Position is clamped between OverlayPositionMinPercent and OverlayPositionMaxPercent, and
+        // size between 1 and OverlaySizeMaxPercent (200), so a width of 250 becomes 200 and 0
+        // becomes 1.
+        selected.XPercent = Math.Clamp(x, OverlayPositionMinPercent, OverlayPositionMaxPercent);
+        selected.YPercent = Math.Clamp(y, OverlayPositionMinPercent, OverlayPositionMaxPercent);
+        selected.WidthPercent = Math.Clamp(width, 1, OverlaySizeMaxPercent);
+        selected.HeightPercent = Math.Clamp(height, 1, OverlaySizeMaxPercent);
         selected.RotationDegrees = angle;
         // A blank colour box falls back to the default fill colour.
         selected.ColorHex = string.IsNullOrWhiteSpace(OverlayColorTextBox.Text) ? "#FF4FC3F7" : OverlayColorTextBox.Text.Trim();
@@ -731,7 +732,7 @@ public partial class MainWindow
         }
 
         var previewMargin = _viewerModeEnabled ? 4 : 8;
-        var availableWidth = Math.Max(TimelineLabelWidth, viewportWidth - previewMargin);
+        var availableWidth = Math.Max(220, viewportWidth - previewMargin);
         var availableHeight = Math.Max(160, viewportHeight - previewMargin);
 
         // With no media open, a placeholder stage fills 92% by 82% of the available space, at

@@ -556,13 +556,13 @@ private FrameworkElement CreateTextOverlayPreview(OverlayItem item, double width
 /// <summary>
 /// Scales the item's font size by canvas height / metadata height, with an 18 floor: size 48 on a
 /// 1080-high source in a 540-high canvas gives 24. If either height is unknown, it uses the item
-/// size, or 55% of the box height when the size is unset, capped by TimelineLabelWidth.
+/// size, or 55% of the box height when the size is unset, capped at 220.
 /// </summary>
 private double GetOverlayPreviewTextFontSize(OverlayItem item, double fallbackHeight)
 {
     if (_metadata.Height <= 0 || OverlayPreviewCanvas.ActualHeight <= 0)
     {
-        return Math.Max(18, Math.Min(TimelineLabelWidth, item.TextFontSize > 0 ? item.TextFontSize : fallbackHeight * 0.55));
+        return Math.Max(18, Math.Min(220, item.TextFontSize > 0 ? item.TextFontSize : fallbackHeight * 0.55));
     }
 
     var previewScale = OverlayPreviewCanvas.ActualHeight / _metadata.Height;

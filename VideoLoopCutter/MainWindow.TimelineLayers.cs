@@ -75,7 +75,7 @@ public partial class MainWindow
         {
             Orientation = System.Windows.Controls.Orientation.Vertical,
             Minimum = 0,
-            Maximum = 2,
+            Maximum = TimelineAudioVolumeMax,
             Value = track.Volume,
             TickFrequency = 0.05,
             SmallChange = 0.05,
