@@ -126,7 +126,7 @@ public partial class App : Application
             // Only processes whose executable path begins with installDir are killed, each waited
             // on up to 5000 ms so its files are released before the folder is deleted; errors
             // reading or killing one process are swallowed so the loop continues with the rest.
-            foreach (Process process in Process.GetProcessesByName("VideoLoopCutter").ToArray())
+            foreach (Process process in Process.GetProcessesByName("VideoLoopCutter"))
             {
                 try
                 {
