@@ -226,17 +226,17 @@ public partial class MainWindow : Window
             // Brushes are parsed anew on every call. The same idle value is shared by all three
             // mark groups, and the clear buttons take a separate value whenever either mark of
             // their pair is set.
-            var neutrabrush = ParseBrush("#223243");
+            var neutralBrush = ParseBrush("#223243");
             var activeGreen = ParseBrush("#1F8F54");
             var activeRed = ParseBrush("#B83A3A");
-            SetAButton.Background = _markA.HasValue ? activeGreen : neutrabrush;
-            SetBButton.Background = _markB.HasValue ? activeRed : neutrabrush;
-            ClearMarksButton.Background = _markA.HasValue || _markB.HasValue ? ParseBrush("#42576F") : neutrabrush;
+            SetAButton.Background = _markA.HasValue ? activeGreen : neutralBrush;
+            SetBButton.Background = _markB.HasValue ? activeRed : neutralBrush;
+            ClearMarksButton.Background = _markA.HasValue || _markB.HasValue ? ParseBrush("#42576F") : neutralBrush;
             // The viewer overlay's mark buttons mirror the main bar's brushes so both sets of
             // controls show the same mark state.
-            ViewerSetAButton.Background = _markA.HasValue ? activeGreen : neutrabrush;
-            ViewerSetBButton.Background = _markB.HasValue ? activeRed : neutrabrush;
-            ViewerClearMarksButton.Background = _markA.HasValue || _markB.HasValue ? ParseBrush("#42576F") : neutrabrush;
+            ViewerSetAButton.Background = _markA.HasValue ? activeGreen : neutralBrush;
+            ViewerSetBButton.Background = _markB.HasValue ? activeRed : neutralBrush;
+            ViewerClearMarksButton.Background = _markA.HasValue || _markB.HasValue ? ParseBrush("#42576F") : neutralBrush;
         }
 
         if (SlowMotionMarkATextBlock is not null && SlowMotionMarkBTextBlock is not null && SlowMotionSelectionTextBlock is not null)
@@ -252,9 +252,9 @@ public partial class MainWindow : Window
                     : "Sin seleccionar";
 
             var slowMotionIdleBrush = ParseBrush("#223243");
-            var slowMotionAoBrush = ParseBrush("#27476E");
+            var slowMotionABrush = ParseBrush("#27476E");
             var slowMotionBBrush = ParseBrush("#6A4A1E");
-            SlowMotionSetAButton.Background = _slowMotionMarkA.HasValue ? slowMotionAoBrush : slowMotionIdleBrush;
+            SlowMotionSetAButton.Background = _slowMotionMarkA.HasValue ? slowMotionABrush : slowMotionIdleBrush;
             SlowMotionSetBButton.Background = _slowMotionMarkB.HasValue ? slowMotionBBrush : slowMotionIdleBrush;
             SlowMotionClearMarksButton.Background = _slowMotionMarkA.HasValue || _slowMotionMarkB.HasValue
                 ? ParseBrush("#42576F")
@@ -274,9 +274,9 @@ public partial class MainWindow : Window
                     : "Sin seleccionar";
 
             var fastMotionIdleBrush = ParseBrush("#223243");
-            var fastMotionAoBrush = ParseBrush("#276E50");
+            var fastMotionABrush = ParseBrush("#276E50");
             var fastMotionBBrush = ParseBrush("#7C6330");
-            FastMotionSetAButton.Background = _fastMotionMarkA.HasValue ? fastMotionAoBrush : fastMotionIdleBrush;
+            FastMotionSetAButton.Background = _fastMotionMarkA.HasValue ? fastMotionABrush : fastMotionIdleBrush;
             FastMotionSetBButton.Background = _fastMotionMarkB.HasValue ? fastMotionBBrush : fastMotionIdleBrush;
             FastMotionClearMarksButton.Background = _fastMotionMarkA.HasValue || _fastMotionMarkB.HasValue
                 ? ParseBrush("#42576F")
