@@ -22,10 +22,6 @@ namespace VideoLoopCutter;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record MainVideoTimingSlice
-    {
-    }
-
     private sealed class PreviewTextEditorContext
     {
         public PreviewTextEditorContext(OverlayItem item, Grid previewHost)

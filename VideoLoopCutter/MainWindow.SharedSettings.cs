@@ -105,7 +105,7 @@ public partial class MainWindow
         ActiveVideoSegment? VideoSegment,
         ActiveVideoSegment? AudioSegment);
 
-    private sealed partial record MainVideoTimingSlice(
+    private sealed record MainVideoTimingSlice(
         TimeSpan ProjectStart,
         TimeSpan ProjectDuration,
         TimeSpan SourceStart,
