@@ -568,12 +568,6 @@ public partial class MainWindow
                 return;
             }
 
-            if (sender is Button { Tag: VideoTrackItem clip })
-            {
-                RemoveVideoTrack(clip);
-                return;
-            }
-
             if (sender is Button { Tag: VideoTrackItem videoTrack })
             {
                 RemoveVideoTrack(videoTrack);
@@ -597,8 +591,7 @@ public partial class MainWindow
             return;
         }
 
-        var wasSelected = OverlayItemsListBox.SelectedItem == overlay;
-        if (wasSelected)
+        if (OverlayItemsListBox.SelectedItem == overlay)
         {
             OverlayItemsListBox.SelectedItem = null;
         }
@@ -776,8 +769,7 @@ public partial class MainWindow
         var minimumScale = Math.Max(
             minimumPreviewPixels / videoWidth,
             minimumPreviewPixels / videoHeight);
-        var normalizedZoom = _previewZoom;
-        var scale = Math.Max(minimumScale, fitScale * normalizedZoom);
+        var scale = Math.Max(minimumScale, fitScale * _previewZoom);
 
         PreviewStage.Width = Math.Max(minimumPreviewPixels, videoWidth * scale);
         PreviewStage.Height = Math.Max(minimumPreviewPixels, videoHeight * scale);
