@@ -659,7 +659,7 @@ public partial class MainWindow
         // When A-B mode is on, the A-B button gets the primary fill and the full button the active
         // fill. When it is off, the full button is primary and the A-B button shows the active
         // fill only if a range exists.
-        var fullActive = _useMarkedPlaybackRange;
+        var markedRangeActive = _useMarkedPlaybackRange;
         var activeBrush = ParseBrush("#223243");
         var primaryBrush = ParseBrush("#1F7AE0");
         var inactiveBrush = ParseBrush("#182230");
@@ -667,10 +667,10 @@ public partial class MainWindow
         var activeBorderBrush = ParseBrush("#7BC8FF");
         var hasRange = HasRangeSelection();
 
-        RangeFullButton.Background = fullActive ? activeBrush : primaryBrush;
-        RangeFullButton.BorderBrush = fullActive ? inactiveBorderBrush : activeBorderBrush;
-        RangeAbButton.Background = fullActive ? primaryBrush : (hasRange ? activeBrush : inactiveBrush);
-        RangeAbButton.BorderBrush = fullActive ? activeBorderBrush : inactiveBorderBrush;
+        RangeFullButton.Background = markedRangeActive ? activeBrush : primaryBrush;
+        RangeFullButton.BorderBrush = markedRangeActive ? inactiveBorderBrush : activeBorderBrush;
+        RangeAbButton.Background = markedRangeActive ? primaryBrush : (hasRange ? activeBrush : inactiveBrush);
+        RangeAbButton.BorderBrush = markedRangeActive ? activeBorderBrush : inactiveBorderBrush;
 
         // The viewer-mode buttons copy the main buttons' brushes, so both sets always match.
         if (ViewerRangeFullButton is not null)
