@@ -44,7 +44,7 @@ public partial class MainWindow
         var hasExportAudio = timelineSegments.Any(segment => segment.AudioSegment is not null);
         // Falls back to one frame at the metadata frame rate, with the rate clamped to at least 1.
         // For example, 25 fps gives 0.04 s, and a rate of 0 gives 1 s.
-        var frameDurationSeconds = _frameDuration > TimeSpan.Zero ? _frameDuration : TimeSpan.FromSeconds(1.0 / Math.Max(1.0, _metadata.FramesPerSecond));
+        var frameDuration = _frameDuration > TimeSpan.Zero ? _frameDuration : TimeSpan.FromSeconds(1.0 / Math.Max(1.0, _metadata.FramesPerSecond));
 
         for (var segmentIndex = 0; segmentIndex < timelineSegments.Count; segmentIndex++)
         {
@@ -89,7 +89,7 @@ public partial class MainWindow
                         // A freeze takes at most one frame of source. For a 2 s slice with a 0.04
                         // s frame, it trims 0.04 s, tpad clones the last frame for 1.96 s, and the
                         // final trim caps the result at exactly 2 s.
-                        var freezeDuration = slice.ProjectDuration < frameDurationSeconds ? slice.ProjectDuration : frameDurationSeconds;
+                        var freezeDuration = slice.ProjectDuration < frameDuration ? slice.ProjectDuration : frameDuration;
                         var freezeFilters = new List<string>
                         {
                             $"trim=start={FormatFilterNumber(slice.SourceStart.TotalSeconds)}:duration={FormatFilterNumber(freezeDuration.TotalSeconds)}",
