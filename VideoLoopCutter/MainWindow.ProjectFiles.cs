@@ -210,8 +210,7 @@ public partial class MainWindow
         // Falls back to the stored absolute path, normalized with Path.GetFullPath.
         if (!string.IsNullOrWhiteSpace(pathReference.AbsolutePath))
         {
-            var absoluteCandidate = Path.GetFullPath(pathReference.AbsolutePath);
-            return File.Exists(absoluteCandidate) ? absoluteCandidate : absoluteCandidate;
+            return Path.GetFullPath(pathReference.AbsolutePath);
         }
 
         return null;
