@@ -89,11 +89,11 @@ public partial class MainWindow
             case AudioTrackItem audioTrack:
                 _timelineOriginalStart = audioTrack.StartTime;
                 _timelineOriginalEnd = audioTrack.EndTime;
-                _timelineOriginalAudioSourceOffset = audioTrack.SourceOffset;
+                _timelineOriginalSourceOffset = audioTrack.SourceOffset;
                 // The source length is normalized from the stored duration, offset and clip length
                 // and written back, so ResizeEnd limits against the same value the clip now holds.
-                _timelineOriginalAudioSourceDuration = NormalizeSourceTotalDuration(audioTrack.SourceDuration, audioTrack.SourceOffset, audioTrack.Duration);
-                audioTrack.SourceDuration = _timelineOriginalAudioSourceDuration;
+                _timelineOriginalSourceDuration = NormalizeSourceTotalDuration(audioTrack.SourceDuration, audioTrack.SourceOffset, audioTrack.Duration);
+                audioTrack.SourceDuration = _timelineOriginalSourceDuration;
                 // The main-video-only fields are zeroed for other clips so no value from an
                 // earlier main-video drag remains.
                 _timelineOriginalMainVideoRawDuration = TimeSpan.Zero;
@@ -102,9 +102,9 @@ public partial class MainWindow
             case VideoTrackItem videoTrack:
                 _timelineOriginalStart = videoTrack.StartTime;
                 _timelineOriginalEnd = videoTrack.EndTime;
-                _timelineOriginalAudioSourceOffset = videoTrack.SourceOffset;
-                _timelineOriginalAudioSourceDuration = NormalizeSourceTotalDuration(videoTrack.SourceDuration, videoTrack.SourceOffset, videoTrack.Duration);
-                videoTrack.SourceDuration = _timelineOriginalAudioSourceDuration;
+                _timelineOriginalSourceOffset = videoTrack.SourceOffset;
+                _timelineOriginalSourceDuration = NormalizeSourceTotalDuration(videoTrack.SourceDuration, videoTrack.SourceOffset, videoTrack.Duration);
+                videoTrack.SourceDuration = _timelineOriginalSourceDuration;
                 _timelineOriginalMainVideoRawDuration = TimeSpan.Zero;
                 _timelineOriginalMainVideoSourceEnd = TimeSpan.Zero;
                 break;
@@ -120,10 +120,10 @@ public partial class MainWindow
             case object token when ReferenceEquals(token, MainVideoTimelineSelectionToken):
                 _timelineOriginalStart = _mainVideoStart;
                 _timelineOriginalEnd = GetMainVideoEnd();
-                _timelineOriginalAudioSourceOffset = _mainVideoSourceOffset;
+                _timelineOriginalSourceOffset = _mainVideoSourceOffset;
                 // The full source length falls back to the current clip duration when no source
                 // length is known.
-                _timelineOriginalAudioSourceDuration = _sourceVideoDuration > TimeSpan.Zero
+                _timelineOriginalSourceDuration = _sourceVideoDuration > TimeSpan.Zero
                     ? _sourceVideoDuration
                     : _metadata.Duration;
                 // The source end is offset plus clip length, held between zero and the full source
@@ -131,8 +131,8 @@ public partial class MainWindow
                 _timelineOriginalMainVideoSourceEnd = ClampTime(
                     _mainVideoSourceOffset + _metadata.Duration,
                     TimeSpan.Zero,
-                    _timelineOriginalAudioSourceDuration);
-                _timelineOriginalMainVideoRawDuration = _timelineOriginalAudioSourceDuration;
+                    _timelineOriginalSourceDuration);
+                _timelineOriginalMainVideoRawDuration = _timelineOriginalSourceDuration;
                 break;
         }
 
@@ -657,14 +657,14 @@ public partial class MainWindow
                 // 5 s, offset 2 s and length 10 s, the range is -2 s to 9.9 s; a -3 s drag clamps
                 // to -2 s and gives start 3 s, offset 0 and duration 12 s.
                 TimeSpan proposedDelta = TimeSpan.FromSeconds(deltaSeconds);
-                TimeSpan minDelta = -(_timelineOriginalStart < _timelineOriginalAudioSourceOffset
+                TimeSpan minDelta = -(_timelineOriginalStart < _timelineOriginalSourceOffset
                     ? _timelineOriginalStart
-                    : _timelineOriginalAudioSourceOffset);
+                    : _timelineOriginalSourceOffset);
                 TimeSpan maxDelta = sourceRange - minDuration;
                 TimeSpan actualDelta = ClampTime(proposedDelta, minDelta, maxDelta);
 
                 track.StartTime = _timelineOriginalStart + actualDelta;
-                track.SourceOffset = _timelineOriginalAudioSourceOffset + actualDelta;
+                track.SourceOffset = _timelineOriginalSourceOffset + actualDelta;
                 track.Duration = sourceRange - actualDelta;
                 break;
             }
@@ -675,11 +675,11 @@ public partial class MainWindow
                 // the normalized source length minus the original offset. If that normalization
                 // returns 30 s with offset 2 s, the cap is 28 s, so a 10 s clip dragged 25 s right
                 // becomes 28 s long.
-                TimeSpan minEnd = sourceRange + TimeSpan.FromSeconds(deltaSeconds);
+                TimeSpan newDuration = sourceRange + TimeSpan.FromSeconds(deltaSeconds);
                 TimeSpan maxDuration = NormalizeSourceTotalDuration(
-                    _timelineOriginalAudioSourceDuration,
-                    _timelineOriginalAudioSourceOffset,
-                    sourceRange) - _timelineOriginalAudioSourceOffset;
+                    _timelineOriginalSourceDuration,
+                    _timelineOriginalSourceOffset,
+                    sourceRange) - _timelineOriginalSourceOffset;
                 // When less than 100 ms of source lies past the offset, the cap is raised to the
                 // 100 ms floor.
                 if (maxDuration < minDuration)
@@ -687,16 +687,16 @@ public partial class MainWindow
                     maxDuration = minDuration;
                 }
 
-                if (minEnd < minDuration)
+                if (newDuration < minDuration)
                 {
-                    minEnd = minDuration;
+                    newDuration = minDuration;
                 }
-                else if (minEnd > maxDuration)
+                else if (newDuration > maxDuration)
                 {
-                    minEnd = maxDuration;
+                    newDuration = maxDuration;
                 }
 
-                track.Duration = minEnd;
+                track.Duration = newDuration;
                 break;
             }
         }
@@ -728,40 +728,40 @@ public partial class MainWindow
             case TimelineDragMode.ResizeStart:
             {
                 TimeSpan proposedDelta = TimeSpan.FromSeconds(deltaSeconds);
-                TimeSpan minDelta = -(_timelineOriginalStart < _timelineOriginalAudioSourceOffset
+                TimeSpan minDelta = -(_timelineOriginalStart < _timelineOriginalSourceOffset
                     ? _timelineOriginalStart
-                    : _timelineOriginalAudioSourceOffset);
+                    : _timelineOriginalSourceOffset);
                 TimeSpan maxDelta = sourceRange - minDuration;
                 TimeSpan actualDelta = ClampTime(proposedDelta, minDelta, maxDelta);
 
                 track.StartTime = _timelineOriginalStart + actualDelta;
-                track.SourceOffset = _timelineOriginalAudioSourceOffset + actualDelta;
+                track.SourceOffset = _timelineOriginalSourceOffset + actualDelta;
                 track.Duration = sourceRange - actualDelta;
                 break;
             }
 
             case TimelineDragMode.ResizeEnd:
             {
-                TimeSpan minEnd = sourceRange + TimeSpan.FromSeconds(deltaSeconds);
+                TimeSpan newDuration = sourceRange + TimeSpan.FromSeconds(deltaSeconds);
                 TimeSpan maxDuration = NormalizeSourceTotalDuration(
-                    _timelineOriginalAudioSourceDuration,
-                    _timelineOriginalAudioSourceOffset,
-                    sourceRange) - _timelineOriginalAudioSourceOffset;
+                    _timelineOriginalSourceDuration,
+                    _timelineOriginalSourceOffset,
+                    sourceRange) - _timelineOriginalSourceOffset;
                 if (maxDuration < minDuration)
                 {
                     maxDuration = minDuration;
                 }
 
-                if (minEnd < minDuration)
+                if (newDuration < minDuration)
                 {
-                    minEnd = minDuration;
+                    newDuration = minDuration;
                 }
-                else if (minEnd > maxDuration)
+                else if (newDuration > maxDuration)
                 {
-                    minEnd = maxDuration;
+                    newDuration = maxDuration;
                 }
 
-                track.Duration = minEnd;
+                track.Duration = newDuration;
                 break;
             }
         }
@@ -777,14 +777,14 @@ public partial class MainWindow
         TimeSpan sourceRange = _timelineOriginalEnd - _timelineOriginalStart;
         TimeSpan minDuration = TimeSpan.FromMilliseconds(100);
         TimeSpan maximumSourceTotalDuration = NormalizeSourceTotalDuration(
-            _timelineOriginalAudioSourceDuration,
-            _timelineOriginalAudioSourceOffset,
-            _timelineOriginalMainVideoSourceEnd - _timelineOriginalAudioSourceOffset);
+            _timelineOriginalSourceDuration,
+            _timelineOriginalSourceOffset,
+            _timelineOriginalMainVideoSourceEnd - _timelineOriginalSourceOffset);
         // The original source end is held at least 100 ms past the original offset and within the
         // source length; a start trim that runs out of room is pinned to end here.
         TimeSpan originalSourceEnd = ClampTime(
             _timelineOriginalMainVideoSourceEnd,
-            _timelineOriginalAudioSourceOffset + minDuration,
+            _timelineOriginalSourceOffset + minDuration,
             maximumSourceTotalDuration);
 
         switch (_timelineDragMode)
@@ -804,9 +804,9 @@ public partial class MainWindow
             case TimelineDragMode.ResizeStart:
             {
                 TimeSpan proposedDelta = TimeSpan.FromSeconds(deltaSeconds);
-                TimeSpan minDelta = -(_timelineOriginalStart < _timelineOriginalAudioSourceOffset
+                TimeSpan minDelta = -(_timelineOriginalStart < _timelineOriginalSourceOffset
                     ? _timelineOriginalStart
-                    : _timelineOriginalAudioSourceOffset);
+                    : _timelineOriginalSourceOffset);
                 TimeSpan maxDelta = sourceRange - minDuration;
                 TimeSpan actualDelta = ClampTime(proposedDelta, minDelta, maxDelta);
 
@@ -815,7 +815,7 @@ public partial class MainWindow
                 // length 10 s, source 30 s and a +3 s drag, the result is start 8 s, offset 5 s
                 // and length 7 s, ending at source 12 s.
                 TimeSpan newProjectStart = _timelineOriginalStart + actualDelta;
-                TimeSpan newSourceOffset = _timelineOriginalAudioSourceOffset + actualDelta;
+                TimeSpan newSourceOffset = _timelineOriginalSourceOffset + actualDelta;
                 TimeSpan remainingDuration = sourceRange - actualDelta;
                 if (newSourceOffset + remainingDuration > maximumSourceTotalDuration)
                 {
@@ -829,7 +829,7 @@ public partial class MainWindow
                 {
                     remainingDuration = minDuration;
                     newSourceOffset = originalSourceEnd - minDuration;
-                    newProjectStart = _timelineOriginalStart + (newSourceOffset - _timelineOriginalAudioSourceOffset);
+                    newProjectStart = _timelineOriginalStart + (newSourceOffset - _timelineOriginalSourceOffset);
                 }
 
                 // Both start and offset are floored at zero.
@@ -906,7 +906,7 @@ public partial class MainWindow
         var originalOffset = _mainVideoSourceOffset;
         var originalDuration = _metadata.Duration;
         _mainVideoStart = _timelineOriginalStart;
-        _mainVideoSourceOffset = _timelineOriginalAudioSourceOffset;
+        _mainVideoSourceOffset = _timelineOriginalSourceOffset;
         _metadata = _metadata with { Duration = _timelineOriginalMainVideoRawDuration };
         try
         {
@@ -932,7 +932,7 @@ public partial class MainWindow
         var originalOffset = _mainVideoSourceOffset;
         var originalDuration = _metadata.Duration;
         _mainVideoStart = _timelineOriginalStart;
-        _mainVideoSourceOffset = _timelineOriginalAudioSourceOffset;
+        _mainVideoSourceOffset = _timelineOriginalSourceOffset;
         _metadata = _metadata with { Duration = _timelineOriginalMainVideoRawDuration };
         try
         {

@@ -187,8 +187,8 @@ public partial class MainWindow : Window
     private bool _suppressTimelineSelectionRefresh;
     private TimeSpan _timelineOriginalStart;
     private TimeSpan _timelineOriginalEnd;
-    private TimeSpan _timelineOriginalAudioSourceOffset;
-    private TimeSpan _timelineOriginalAudioSourceDuration;
+    private TimeSpan _timelineOriginalSourceOffset;
+    private TimeSpan _timelineOriginalSourceDuration;
     private TimeSpan _timelineOriginalMainVideoRawDuration;
     private TimeSpan _timelineOriginalMainVideoSourceEnd;
     private TimeSpan? _timelineDragReferencePosition;
