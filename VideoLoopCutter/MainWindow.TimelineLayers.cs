@@ -47,7 +47,7 @@ public partial class MainWindow
         };
         root.Children.Add(button);
 
-        var popup = new Border
+        var popupContent = new Border
         {
             Background = ParseBrush("#162533"),
             BorderBrush = ParseBrush("#4B6B86"),
@@ -103,30 +103,30 @@ public partial class MainWindow
         slider.ValueChanged += (_, _) => valueText.Text = slider.Value.ToString("0.00", CultureInfo.InvariantCulture);
         panel.Children.Add(valueText);
 
-        popup.Child = panel;
+        popupContent.Child = panel;
         // StaysOpen = false lets a click outside close the pop-up, and AllowsTransparency lets the
         // border's rounded corners show without a rectangular backing.
-        var popupHost = new Popup
+        var popup = new Popup
         {
             PlacementTarget = button,
             Placement = PlacementMode.Bottom,
             StaysOpen = false,
             AllowsTransparency = true,
-            Child = popup
+            Child = popupContent
         };
 
         button.Checked += (_, _) =>
         {
-            popupHost.IsOpen = true;
+            popup.IsOpen = true;
         };
         button.Unchecked += (_, _) =>
         {
-            popupHost.IsOpen = false;
+            popup.IsOpen = false;
         };
         // When the pop-up closes by itself, such as after a click outside, this unchecks the
         // button. The Unchecked handler then sets IsOpen to false again, which has no effect
         // because the pop-up is already closed.
-        popupHost.Closed += (_, _) =>
+        popup.Closed += (_, _) =>
         {
             button.IsChecked = false;
         };
