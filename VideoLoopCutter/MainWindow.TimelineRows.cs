@@ -185,7 +185,7 @@ public partial class MainWindow : Window
         // the token and every other layer by its type; an item matching none of the three cases
         // gets no row.
         var orderedVisualLayers = GetOrderedVisualLayerItems();
-        var visualOverlayCounter = 0;
+        var videoTrackCounter = 0;
         // Per-kind totals over all overlay items decide whether labels get a number, while
         // overlayKindIndex advances per row in layer order; for example, two items of one kind and
         // one of another give "label 1", "label 2" and an unnumbered label.
@@ -226,8 +226,8 @@ public partial class MainWindow : Window
             {
                 // The counter advances only for video track rows and always adds a number, so a
                 // single extra video is still labelled "VIDEO 1".
-                visualOverlayCounter++;
-                var videoRowLabel = $"VIDEO {visualOverlayCounter}";
+                videoTrackCounter++;
+                var videoRowLabel = $"VIDEO {videoTrackCounter}";
                 var videoSubtitle = $"{ShortenLabelSafe(videoTrack.DisplayName, 32)}  |  {FormatShortTime(videoTrack.StartTime)} - {FormatShortTime(videoTrack.EndTime)}  |  Op {videoTrack.Opacity * 100:0}%";
                 if (videoTrack.IsHidden) videoSubtitle += "  |  Oculta";
 
