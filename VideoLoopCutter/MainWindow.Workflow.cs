@@ -251,11 +251,11 @@ public partial class MainWindow
             return;
         }
 
-        // The `by` parameter is the threshold, and `delta` is captured from the outer method.
+        // The `from` parameter is the threshold, and `delta` is captured from the outer method.
         // Example with threshold 10 s and delta 3 s: 9 stays 9, while 10 becomes 13 and 12 becomes
         // 15. With a negative delta, results are clamped at zero.
-        TimeSpan Shift(TimeSpan value, TimeSpan by)
-            => value < by ? value : value + delta < TimeSpan.Zero ? TimeSpan.Zero : value + delta;
+        TimeSpan Shift(TimeSpan value, TimeSpan from)
+            => value < from ? value : value + delta < TimeSpan.Zero ? TimeSpan.Zero : value + delta;
 
         foreach (var item in _audioTracks)
         {
