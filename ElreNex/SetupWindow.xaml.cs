@@ -417,9 +417,9 @@ public partial class SetupWindow : Window
 
         // A target at or inside the old folder holds the files just installed, so nothing there is
         // treated as the old install.
-        var legacyRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(legacyInstallDirectory)) + Path.DirectorySeparatorChar;
-        if ((Path.TrimEndingDirectorySeparator(Path.GetFullPath(newInstallDirectory)) + Path.DirectorySeparatorChar)
-            .StartsWith(legacyRoot, StringComparison.OrdinalIgnoreCase))
+        static string AsFolderPrefix(string path) =>
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)) + Path.DirectorySeparatorChar;
+        if (AsFolderPrefix(newInstallDirectory).StartsWith(AsFolderPrefix(legacyInstallDirectory), StringComparison.OrdinalIgnoreCase))
         {
             return result;
         }
