@@ -104,8 +104,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Only acts while the tools are pinned hidden; for example, Y=40 over `_detachedPreviewHost` shows the bar and
-    /// Y=60 hides it.
+    /// Only acts while the tools are pinned hidden; for example, Y=40 over `_detachedPreviewHost`
+    /// shows the bar and Y=60 hides it.
     /// </summary>
     private void DetachedPreviewHost_MouseMove(object sender, MouseEventArgs e)
     {
