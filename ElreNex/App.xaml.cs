@@ -82,10 +82,12 @@ public partial class App : Application
         File.Copy(currentExe, tempExe, overwrite: true);
 
         // Both paths are quoted so folders with spaces stay single arguments; the copy gets its
-        // own path so it can later schedule its own deletion.
+        // own path so it can later schedule its own deletion. It runs from the temp folder, since
+        // Windows does not remove a folder that is a process's current directory.
         var psi = new ProcessStartInfo(tempExe, $"--uninstall-execute \"{installDir}\" \"{tempExe}\"")
         {
-            UseShellExecute = true
+            UseShellExecute = true,
+            WorkingDirectory = Path.GetTempPath()
         };
 
         Process.Start(psi);
