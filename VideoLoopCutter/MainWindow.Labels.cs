@@ -3,6 +3,10 @@
  * boxes whose handlers read a ComboBoxItem Tag (speed ratios, export frame rate) or an index
  * (range mode: 0 whole video, 1 A-B). Controls whose text follows state (play/pause, viewer mode,
  * detached preview, panels, licence) are set by their own updaters.
+ * The sliders get the ranges their handlers read, in place of WPF's 0 to 10: volume 0 to 100 %,
+ * the video's audio volume 0 to 200 %, balance -1 (left) to 1 (right), preview zoom 0.35 to 2.5
+ * (as in the detached preview), timeline zoom 0 to 2 (GetTimelineZoomForSliderValue), text size
+ * 6 (the resize floor) to 220 (the preview's cap) and text stroke 0 to 18 (the preview's cap).
  */
 using System.Windows.Controls;
 
@@ -45,6 +49,17 @@ public partial class MainWindow
                  })
         {
             control.Content = text;
+        }
+
+        foreach (var (slider, minimum, maximum) in new (Slider, double, double)[]
+                 {
+                     (VolumeSlider, 0, 100), (ViewerVolumeSlider, 0, 100), (VideoAudioVolumeSlider, 0, 200),
+                     (VideoAudioBalanceSlider, -1, 1), (AudioBalanceSlider, -1, 1), (PreviewZoomSlider, 0.35, 2.5),
+                     (TimelineZoomSlider, 0, 2), (CreationTextSizeSlider, 6, 220), (CreationTextStrokeSlider, 0, 18)
+                 })
+        {
+            slider.Minimum = minimum;
+            slider.Maximum = maximum;
         }
 
         AddComboChoices(RangeModeComboBox, ("Video completo", null), ("Tramo A-B", null));
